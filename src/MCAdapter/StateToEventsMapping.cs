@@ -77,7 +77,7 @@ namespace MCAdapter
                 case "2": return "READY";
                 case "4": return "STOPPED";
                 case "8": return "";
-                case "16": return "PROGRAMM_STOPPED";
+                case "16": return "PROGRAM_STOPPED";
                 case "32": return "";
                 case "64": return "";
                 default: return "";
