@@ -178,8 +178,15 @@ namespace MCAdapter
                         numberOfPingsReceived++;
                         string pongString = "* PONG " + PingPeriod + "\n";
                         byte[] pongMessage = encoding.GetBytes(pongString);
-                        clientStreamPing.Write(pongMessage, 0, pongMessage.Length);
-                        clientStreamPing.Flush();
+                        try
+                        {
+                            clientStreamPing.Write(pongMessage, 0, pongMessage.Length);
+                            clientStreamPing.Flush();
+                        }
+                        catch
+                        {
+                            break;
+                        }
 
                         log.Debug(numberOfPingsReceived.ToString() + " adapter-to-agent: " + pongString);
                     }

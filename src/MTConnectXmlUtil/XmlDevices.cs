@@ -64,6 +64,7 @@ namespace MTConnectXmlUtil
             catch (Exception e)
             {
                 log.Error($"Failed to read {devicesFileName} file", e);
+                Devices = new List<Device>();
             }
         }
 
@@ -76,8 +77,8 @@ namespace MTConnectXmlUtil
             foreach (XElement deviceStream in deviceStreams.Elements(ns + "DeviceStream"))
             {
                 var deviceStreamId = deviceStream.Attribute(XNamespace.None + "name").Value;
-                // Devices is null when the devices file failed to load in the constructor, and
-                // FirstOrDefault then throws here.
+                // Devices is empty when the devices file failed to load in the constructor, so no
+                // stream matches.
                 var device = Enumerable.FirstOrDefault(Devices, d => d.Name == deviceStreamId);
                 if (device != null)
                 {
@@ -158,8 +159,8 @@ namespace MTConnectXmlUtil
         {
             var allChildren = new List<XElement>();
 
-            var events = deviceElement.Element(documentNamespace + "ComponentStream").Element(documentNamespace + "Events")?.Elements();
-            var samples = deviceElement.Element(documentNamespace + "ComponentStream").Element(documentNamespace + "Samples")?.Elements();
+            var events = deviceElement.Element(documentNamespace + "ComponentStream")?.Element(documentNamespace + "Events")?.Elements();
+            var samples = deviceElement.Element(documentNamespace + "ComponentStream")?.Element(documentNamespace + "Samples")?.Elements();
 
             if (events != null)
             {

@@ -36,6 +36,17 @@ namespace MCAdapter.Tests
                 agent.Socket.Shutdown(SocketShutdown.Send);
                 Assert.Equal(-1, agent.ReadByte());
             }
+
+            // An agent that resets the connection right after its ping leaves the adapter serving.
+            using (var client = new TcpClient("127.0.0.1", 7878) { LingerState = new LingerOption(true, 0) })
+            {
+                client.GetStream().Write(Encoding.ASCII.GetBytes("* PING\n"));
+            }
+            using (var agent = Connect())
+            {
+                agent.Write(Encoding.ASCII.GetBytes("* PING\n"));
+                Assert.Equal("* PONG 1000", ReadLines(agent, 1)[0]);
+            }
         }
 
         [Fact]

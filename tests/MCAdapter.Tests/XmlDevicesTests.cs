@@ -51,6 +51,10 @@ namespace MCAdapter.Tests
                 "<PlannedRepetition>10</PlannedRepetition><ActualRepetition>12</ActualRepetition>",
                 "<RotaryVelocity dataItemId=\"Speed\">6</RotaryVelocity>"));
             Assert.Equal("|Speed|6|RemainingRepetition|0\n", WithoutTime(devices.GetDataItems()));
+
+            // A matching stream without a ComponentStream has nothing to send.
+            File.WriteAllText(current, "<MTConnectStreams><Streams><DeviceStream name=\"M1\"/></Streams></MTConnectStreams>");
+            Assert.Equal("", devices.GetDataItems());
         }
 
         [Fact]
