@@ -76,10 +76,10 @@ namespace MTConnectXmlUtil
             var deviceStreams = sampleDocument.Element(ns + "MTConnectStreams").Element(ns + "Streams");
             foreach (XElement deviceStream in deviceStreams.Elements(ns + "DeviceStream"))
             {
-                var deviceStreamId = deviceStream.Attribute(XNamespace.None + "name").Value;
+                var deviceStreamName = deviceStream.Attribute(XNamespace.None + "name").Value;
                 // Devices is empty when the devices file failed to load in the constructor, so no
                 // stream matches.
-                var device = Enumerable.FirstOrDefault(Devices, d => d.Name == deviceStreamId);
+                var device = Devices.FirstOrDefault(d => d.Name == deviceStreamName);
                 if (device != null)
                 {
                     // Nulls are dropped because UpdateDataItemIfPossible returns null for unknown
@@ -120,8 +120,8 @@ namespace MTConnectXmlUtil
 
             foreach (XElement deviceStream in deviceStreams.Elements(ns + "DeviceStream"))
             {
-                var deviceStreamId = deviceStream.Attribute(XNamespace.None + "name").Value;
-                var device = Devices.FirstOrDefault(d => d.Name == deviceStreamId);
+                var deviceStreamName = deviceStream.Attribute(XNamespace.None + "name").Value;
+                var device = Devices.FirstOrDefault(d => d.Name == deviceStreamName);
                 if (device != null)
                 {
                     var dataSets = ParseDeviceConditionsCurrentElement(deviceStream, device, ns)
@@ -228,12 +228,12 @@ namespace MTConnectXmlUtil
             // in. Example: planned 10, actual 12 gives 0 rather than -2.
             if (planned != null && actual != null)
             {
-                var planIsparsable = int.TryParse(planned, out int plan);
-                var actualIsparsable = int.TryParse(actual, out int act);
+                var planIsParsable = int.TryParse(planned, out int plan);
+                var actualIsParsable = int.TryParse(actual, out int act);
 
-                if (planIsparsable && actualIsparsable)
+                if (planIsParsable && actualIsParsable)
                 {
-                    var remain = (plan - act);
+                    var remain = plan - act;
                     if (remain < 0)
                     {
                         remain = 0;
@@ -251,23 +251,23 @@ namespace MTConnectXmlUtil
             // MachineState event instead.
             if (conditionEvents == null)
             {
-                var firstService = device.DataItems.OfType<Condition>().FirstOrDefault(c => c.Id == "StatusCond");
-                if (firstService == null)
+                var storedCondition = device.DataItems.OfType<Condition>().FirstOrDefault(c => c.Id == "StatusCond");
+                if (storedCondition == null)
                 {
                     yield break;
                 }
                 // It is yielded only when the level or qualifier actually changed, so an unchanged
                 // state emits nothing.
                 if (ReadConditionFromMachineStateEvent(deviceElement, documentNamespace, out string newLevel, out string newQualifier) &&
-                     (newQualifier != firstService.Qualifier || newLevel != firstService.Level))
+                     (newQualifier != storedCondition.Qualifier || newLevel != storedCondition.Level))
                 {
-                    firstService.Qualifier = newQualifier;
-                    firstService.Level = newLevel;
-                    firstService.NativeCode = string.Empty;
-                    firstService.NativeSeverity = string.Empty;
-                    firstService.Message = string.Empty;
-                    Condition.ValidateAndCorrectCondition(firstService);
-                    yield return firstService;
+                    storedCondition.Qualifier = newQualifier;
+                    storedCondition.Level = newLevel;
+                    storedCondition.NativeCode = string.Empty;
+                    storedCondition.NativeSeverity = string.Empty;
+                    storedCondition.Message = string.Empty;
+                    Condition.ValidateAndCorrectCondition(storedCondition);
+                    yield return storedCondition;
                 }
                 yield break;
             }
@@ -280,8 +280,8 @@ namespace MTConnectXmlUtil
                 {
                     continue;
                 }
-                var firstService = Enumerable.FirstOrDefault(device.DataItems.OfType<Condition>(), c => c.Id == conditionDataItemId);
-                if (firstService == null)
+                var storedCondition = device.DataItems.OfType<Condition>().FirstOrDefault(c => c.Id == conditionDataItemId);
+                if (storedCondition == null)
                 {
                     continue;
                 }
@@ -295,8 +295,8 @@ namespace MTConnectXmlUtil
 
                 // A corrected copy is compared against the stored one, so a difference that
                 // normalization would erase does not count as a change.
-                var newCondition = new Condition(firstService.Name, firstService.Type, firstService.SubType,
-                    firstService.Category, conditionDataItemId)
+                var newCondition = new Condition(storedCondition.Name, storedCondition.Type, storedCondition.SubType,
+                    storedCondition.Category, conditionDataItemId)
                 {
                     Qualifier = qualifier,
                     NativeCode = nativeCode,
@@ -305,21 +305,21 @@ namespace MTConnectXmlUtil
                     Level = level
                 };
                 Condition.ValidateAndCorrectCondition(newCondition);
-                if (newCondition.Qualifier != firstService.Qualifier ||
-                    newCondition.NativeSeverity != firstService.NativeSeverity ||
-                    newCondition.NativeCode != firstService.NativeCode ||
-                    newCondition.Message != firstService.Message ||
-                    newCondition.Level != firstService.Level)
+                if (newCondition.Qualifier != storedCondition.Qualifier ||
+                    newCondition.NativeSeverity != storedCondition.NativeSeverity ||
+                    newCondition.NativeCode != storedCondition.NativeCode ||
+                    newCondition.Message != storedCondition.Message ||
+                    newCondition.Level != storedCondition.Level)
                 {
                     // The stored condition takes the raw values and is then normalized again,
                     // leaving it equal to newCondition.
-                    firstService.Qualifier = qualifier;
-                    firstService.NativeCode = nativeCode;
-                    firstService.NativeSeverity = nativeSeverity;
-                    firstService.Message = message;
-                    firstService.Level = level;
-                    Condition.ValidateAndCorrectCondition(firstService);
-                    yield return firstService;
+                    storedCondition.Qualifier = qualifier;
+                    storedCondition.NativeCode = nativeCode;
+                    storedCondition.NativeSeverity = nativeSeverity;
+                    storedCondition.Message = message;
+                    storedCondition.Level = level;
+                    Condition.ValidateAndCorrectCondition(storedCondition);
+                    yield return storedCondition;
                 }
             }
         }
@@ -345,7 +345,7 @@ namespace MTConnectXmlUtil
         /// </summary>
         private static DataItem UpdateDataItemIfPossible(List<DataItem> dataItems, string dataItemId, string newValue)
         {
-            var existingDataItem = Enumerable.FirstOrDefault(dataItems, di => di.Id == dataItemId);
+            var existingDataItem = dataItems.FirstOrDefault(di => di.Id == dataItemId);
             if (existingDataItem != null && existingDataItem.Value != newValue)
             {
                 existingDataItem.Value = newValue;
