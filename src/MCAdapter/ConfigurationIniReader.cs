@@ -26,7 +26,7 @@ namespace MCAdapter
                 return false;
             }
 
-            var isOk = false;
+            var inMainSection = false;
             for (int i = 0; i < lines.Length; i++)
             {
                 var line = lines[i].Trim();
@@ -37,13 +37,13 @@ namespace MCAdapter
                 // Contains, not equality, so any line holding "[Main]" opens the section.
                 if (line.Contains(SEGMENT_NAME))
                 {
-                    isOk = true;
+                    inMainSection = true;
                 }
                 else if (line.StartsWith("["))
                 {
-                    isOk = false;
+                    inMainSection = false;
                 }
-                else if (isOk)
+                else if (inMainSection)
                 {
                     // The value ends at ";", so an inline comment is cut off. Example:
                     // "UpdatePeriod=250 ;ms" gives 250.
